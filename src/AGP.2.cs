@@ -747,9 +747,9 @@ namespace DORLERO
                             n++;
                             s = fld.FldParm + "_" + n.ToString();
                         }
-                        // On a clash the suffixed name is written to FldVar, while FldParm stays
-                        // as it was and is the value recorded in parmlist.
-                        if (s != fld.FldParm) fld.FldVar = s;
+                        // On a clash the suffixed name is written to FldParm and FldVar, and it is
+                        // the value recorded in parmlist.
+                        if (s != fld.FldParm) fld.FldParm = fld.FldVar = s;
                         parmlist.Add(fld.FldParm);
                     }
                 }
