@@ -98,18 +98,15 @@ namespace DORLERO
 
         public void ShowStatus2(IntPtr owner, string title)
         {
-            Text = title ?? string.Empty;
+            Text = title;
             cancelled = false;
-            if (!Visible)
-            {
-                Show();
-            }
+            if (!Visible) Show();
             Application.DoEvents();
         }
 
         public void DispStatus(string text)
         {
-            lblStatus.Text = text ?? string.Empty;
+            lblStatus.Text = text;
             Application.DoEvents();
         }
 
@@ -121,27 +118,11 @@ namespace DORLERO
 
         public void SendMessage(string text, bool isError)
         {
-            if (string.IsNullOrEmpty(text))
-            {
-                return;
-            }
-            string norm = text.Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "\r\n");
+            string norm = text.Replace("\r\n", "\n").Replace("\n", "\r\n");
             txtLog.AppendText(norm);
             txtLog.SelectionStart = txtLog.TextLength;
             txtLog.ScrollToCaret();
-
-            string con = norm.EndsWith("\r\n") ? norm.Substring(0, norm.Length - 2) : norm;
-            con = con.Replace("\r\n", Environment.NewLine);
-            TextWriter w = isError ? Console.Error : Console.Out;
-            if (norm.EndsWith("\r\n"))
-            {
-                w.WriteLine(con);
-            }
-            else
-            {
-                w.Write(con);
-            }
-            w.Flush();
+            (isError ? Console.Error : Console.Out).Write(text.Replace("\r\n", Environment.NewLine));
             Application.DoEvents();
         }
 
@@ -153,9 +134,7 @@ namespace DORLERO
 
         public void SetProgress(int percent)
         {
-            if (percent < 0) percent = 0;
-            if (percent > 100) percent = 100;
-            progress.Value = percent;
+            progress.Value = Math.Max(0, Math.Min(100, percent));
             Application.DoEvents();
         }
 
@@ -166,15 +145,11 @@ namespace DORLERO
         public int ShowStatus3(string title, string prompt, string buttons)
         {
             int result = -1;
-            string[] captions = (buttons ?? string.Empty).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-            if (captions.Length == 0)
-            {
-                captions = new string[] { "OK" };
-            }
+            string[] captions = buttons.Split(',');
 
             using (Form dlg = new Form())
             {
-                dlg.Text = title ?? string.Empty;
+                dlg.Text = title;
                 dlg.FormBorderStyle = FormBorderStyle.FixedDialog;
                 dlg.MinimizeBox = false;
                 dlg.MaximizeBox = false;
@@ -183,7 +158,7 @@ namespace DORLERO
                 dlg.ClientSize = new Size(420, 150);
 
                 Label lbl = new Label();
-                lbl.Text = prompt ?? string.Empty;
+                lbl.Text = prompt;
                 lbl.Location = new Point(12, 12);
                 lbl.Size = new Size(396, 90);
 
@@ -225,22 +200,15 @@ namespace DORLERO
 
         #region External commands
 
+        // The callers join folders with "\\"
         private static string FixFolder(string folder)
         {
-            if (string.IsNullOrEmpty(folder))
-            {
-                return string.Empty;
-            }
-            if (Path.DirectorySeparatorChar == '/')
-            {
-                folder = folder.Replace('\\', '/');
-            }
-            return folder;
+            return (Path.DirectorySeparatorChar == '/') ? folder.Replace('\\', '/') : folder;
         }
 
         private void HandleOutputLine(string line, bool isError)
         {
-            string s = AnsiColor.Replace(line ?? string.Empty, string.Empty);
+            string s = AnsiColor.Replace(line, string.Empty);
             Match m = Percent.Match(s);
             if (m.Success)
             {
@@ -337,35 +305,13 @@ namespace DORLERO
 
         public string ExecuteCommand(string line, string folder)
         {
-            string prog;
-            string args;
-            string s = (line ?? string.Empty).Trim();
-            if (s.StartsWith("\""))
-            {
-                int q = s.IndexOf('"', 1);
-                if (q < 0)
-                {
-                    prog = s.Substring(1);
-                    args = string.Empty;
-                }
-                else
-                {
-                    prog = s.Substring(1, q - 1);
-                    args = s.Substring(q + 1).Trim();
-                }
-            }
-            else
-            {
-                int sp = s.IndexOf(' ');
-                prog = sp < 0 ? s : s.Substring(0, sp);
-                args = sp < 0 ? string.Empty : s.Substring(sp + 1).Trim();
-            }
-
+            // The first word is the program
+            string[] words = line.Trim().Split(new char[] { ' ' }, 2);
             try
             {
-                ProcessStartInfo psi = new ProcessStartInfo(prog, args);
+                ProcessStartInfo psi = new ProcessStartInfo(words[0], (words.Length > 1) ? words[1] : string.Empty);
                 string dir = FixFolder(folder);
-                if (dir != string.Empty && Directory.Exists(dir))
+                if (Directory.Exists(dir))
                 {
                     psi.WorkingDirectory = dir;
                 }
