@@ -169,8 +169,7 @@ namespace DORLERO
 
         private string GetTmpFileName(AGPControl ctrl)
         {
-            string name = (ctrl.CtrlType == "function") ? ctrl.CtrlIFiles :
-                ctrl.CtrlID + (string.IsNullOrEmpty(ctrl.CtrlTagExt) ? string.Empty : "_" + ctrl.CtrlTagExt) + ".js";
+            string name = (ctrl.CtrlType == "function") ? ctrl.CtrlIFiles : UnitID(ctrl) + ".js";
             return common.ProperFolderName(Project.GenCache.CacheFolder) + name;
         }
 
@@ -419,13 +418,14 @@ namespace DORLERO
             if (list.ItemExist(id) && !list.Item(id).ItemGen) return 0;
             if (ctrl.CtrlID == "jsdata") return 1; // GenDB writes it
             objNodeJsScript.Add("generateFile(\"" + AGPVars.JsEncode2(dest) + "\", \"" + AGPVars.JsEncode2(file) + "\", " +
-                common.GetFileNameWithoutExtension(GetTmpFileName(ctrl)) + ", \"" + AGPVars.JsEncode2(ctrl.CtrlID) + "\", \"" +
+                UnitID(ctrl) + ", \"" + AGPVars.JsEncode2(ctrl.CtrlID) + "\", \"" +
                 AGPVars.JsEncode2(tblName) + "\", \"" + AGPVars.JsEncode2(fldName) + "\");\r\n");
             gen_file_count++;
             UpdateProgress();
             return 1;
         }
 
+        // The control's module name
         private string UnitID(AGPControl ctrl)
         {
             return ctrl.CtrlID + (string.IsNullOrEmpty(ctrl.CtrlTagExt) ? string.Empty : "_" + ctrl.CtrlTagExt);
