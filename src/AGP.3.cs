@@ -405,18 +405,22 @@ namespace DORLERO
         #endregion
 
         #region units
-        // Test run: the unit is listed and counted. Real run: a listed unit with ItemGen, or an
-        // unlisted one, gets its generateFile line.
+        // Test run: the unit is listed (and counted by the caller). Real run: true for a listed
+        // unit without ItemGen, which is not written; a listed unit with ItemGen, or an unlisted
+        // one, is written.
+        private bool UnitSkipped(AGPControlList list, string id, string file, string dest, string remark, bool testrun)
+        {
+            if (testrun)
+                list.Add(id, file, true, remark).ItemDest = dest;
+            return !testrun && list.ItemExist(id) && !list.Item(id).ItemGen;
+        }
+
+        // A unit's generateFile line
         private int GenUnit(AGPControlList list, string id, AGPControl ctrl, string file, string tblName, string fldName, bool testrun)
         {
             string dest = OutDSN(GetFolder(ctrl.CtrlOFolderID, ctrl.CtrlOFolder), file, testrun);
-            if (testrun)
-            {
-                list.Add(id, file, true, string.Empty).ItemDest = dest;
-                return 1;
-            }
-            if (list.ItemExist(id) && !list.Item(id).ItemGen) return 0;
-            if (ctrl.CtrlID == "jsdata") return 1; // GenDB writes it
+            if (UnitSkipped(list, id, file, dest, string.Empty, testrun)) return 0;
+            if (testrun || ctrl.CtrlID == "jsdata") return 1; // GenDB writes jsdata
             objNodeJsScript.Add("generateFile(\"" + AGPVars.JsEncode2(dest) + "\", \"" + AGPVars.JsEncode2(file) + "\", " +
                 UnitID(ctrl) + ", \"" + AGPVars.JsEncode2(ctrl.CtrlID) + "\", \"" +
                 AGPVars.JsEncode2(tblName) + "\", \"" + AGPVars.JsEncode2(fldName) + "\");\r\n");
@@ -478,11 +482,9 @@ namespace DORLERO
                 string file = lang.Replace(".xml", ".json");
                 string id = "_language:" + file;
                 string dest = OutDSN(GetFolderByID("_language"), file, testrun);
-                if (testrun)
-                    Project.ControlList.Add(id, file, true, string.Empty).ItemDest = dest;
-                else if (Project.ControlList.ItemExist(id) && !Project.ControlList.Item(id).ItemGen)
+                if (UnitSkipped(Project.ControlList, id, file, dest, string.Empty, testrun))
                     continue;
-                else
+                if (!testrun)
                 {
                     AGPVars.STATUS.SendMessage("Generating " + file + "...\r\n", false);
                     SaveDataToFile(dest, JsonConvert.SerializeObject(Project.Language.GetPhrases(lang), Formatting.Indented), false);
@@ -508,11 +510,9 @@ namespace DORLERO
                 {
                     string id = ctrl.CtrlID + ":" + file.Replace('\\', '/');
                     string dest = OutDSN(GetFolder(ctrl.CtrlOFolderID, ctrl.CtrlOFolder), file, testrun);
-                    if (testrun)
-                        Project.ControlList.Add(id, file, true, "Copy").ItemDest = dest;
-                    else if (Project.ControlList.ItemExist(id) && !Project.ControlList.Item(id).ItemGen)
+                    if (UnitSkipped(Project.ControlList, id, file, dest, "Copy", testrun))
                         continue;
-                    else
+                    if (!testrun)
                     {
                         common.ForceFolder(common.GetFilePath(dest));
                         File.Copy(common.ProperFolderName(src) + file, dest, true);
