@@ -455,7 +455,7 @@ namespace DORLERO
 
         private string EscapeRegEx(string sPattern)
         {
-            return sPattern.Replace("\\", "\\\\");
+            return Regex.Escape(sPattern);
         }
 
         private string AddFolder(string TemplateName, string ItemName, bool IsExtension)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Windows.Forms;
@@ -83,11 +84,14 @@ namespace DORLERO
                 ewsqlqry.Open();
                 ewsqlqry.First();
                 tempIsEmpty = ewsqlqry.Eof;
-                ewsqlqry.Close();
             }
             catch (Exception ex)
             {
                 AGPVars.PROJ.ProjErr = "Load SQL failed.\r\nSQL: " + sqry + "\r\nError message: " + ex.Message;
+            }
+            finally
+            {
+                ewsqlqry.Close();
             }
             return tempIsEmpty;
         }
@@ -127,7 +131,7 @@ namespace DORLERO
                             // field stored with 2 while no field has 1 matches when i is 2, but it
                             // is the first match, so it is rewritten to 1.
                             if (iOrderBy != i)
-                                FldX.FldOrderBy = i;
+                                FldX.FldOrderBy = iOrderBy;
                             if (!string.IsNullOrEmpty(sql_OrderBy))
                                 sql_OrderBy += ", ";
                             sql_OrderBy += AGPVars.QuotedName(FldX.FldName, sqS, sqE);
@@ -240,9 +244,9 @@ namespace DORLERO
                         fldParm = string.Empty;
                         fldFormat = string.Empty;
                         fldDataType = 0;
-                        // GetFldProp fills its second ref with FldViewTag and its first with
-                        // FldParm. Called this way, fldAlt gets FldViewTag and fldParm gets
-                        // FldParm. fldAlt, not the column name, becomes the JSON key.
+                        // GetFldProp fills its first ref with FldParm and its second with
+                        // FldViewTag. Called this way, fldAlt gets FldParm and fldParm gets
+                        // FldViewTag. fldAlt, not the column name, becomes the JSON key.
                         GetFldProp(Tbl, i, fldName, ref fldAlt, ref fldParm, ref fldFormat, ref fldDataType);
                         bIsBlobField = (fldDataType == (int)EW_DATATYPE.BLOB);
                         fldVal = string.Empty;
@@ -355,10 +359,15 @@ namespace DORLERO
                 //append null
                 return "null";
             }
-            else if (FldDataType == (int)EW_DATATYPE.NUMBER || FldDataType == (int)EW_DATATYPE.TIME)
+            else if (FldDataType == (int)EW_DATATYPE.NUMBER)
             {
-                //append number or time
-                return Convert.ToString(FldVal);
+                //append number
+                return Convert.ToString(FldVal, CultureInfo.InvariantCulture);
+            }
+            else if (FldDataType == (int)EW_DATATYPE.TIME)
+            {
+                //append time, for example "09:05:07"
+                return "\"" + Convert.ToDateTime(FldVal).ToString("HH:mm:ss", CultureInfo.InvariantCulture) + "\"";
             }
             else if (FldDataType == (int)EW_DATATYPE.DATE)
             {
@@ -433,6 +442,7 @@ namespace DORLERO
                         {
                             AGPVars.STATUS.SendMessage("Media file not found: " + sFnX + "\r\n", true);
                             fldVal = string.Empty;
+                            sFnX = string.Empty;
                         }
                     }
                 }
@@ -491,7 +501,7 @@ namespace DORLERO
                 }
                 sFnX = common.GetFileName(sOutFile);
             }
-            if (!string.IsNullOrEmpty(subFolder)) sFnX = subFolder + "/" + sFnX;
+            if (!string.IsNullOrEmpty(subFolder) && !string.IsNullOrEmpty(sFnX)) sFnX = subFolder + "/" + sFnX;
 
             return sFnX;
         }

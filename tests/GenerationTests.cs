@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -38,22 +39,35 @@ namespace AGP.Tests
                 s.Proj.ThumbnailWidth = s.Proj.ThumbnailHeight = 50;
                 s.Proj.ThumbnailWidthView = s.Proj.ThumbnailHeightView = 100;
                 s.Proj.DB._Tables[1]._Fields.First(f => f.FldName == "name").FldParm = "title";
-                s.Run();
+                // A photo that is not there, a NULL BLOB, a TIME column, and a comma decimal locale
+                s.Proj.DB._Tables[1]._Fields.Add(new AGPField { FldName = "opens", FldType = 134, FldSeq = 9 });
+                foreach (string sql in new[] { "UPDATE products SET photo = 'gone.png' WHERE id = 3", "UPDATE categories SET icon = NULL WHERE id = 1", "ALTER TABLE products ADD COLUMN opens TIME DEFAULT '09:05:07'" })
+                {
+                    AGPVars.EWSQLQUERY.SQL = sql;
+                    AGPVars.EWSQLQUERY.Open();
+                }
+                CultureInfo culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                try { s.Run(); } finally { CultureInfo.CurrentCulture = culture; }
                 string json = s.Read("data/products.json");
                 JArray rows = JArray.Parse(json);
                 Assert.Equal(new[] { "Apple", "Bread", "Pear" }, rows.Select(r => (string)r["title"]));
                 Assert.Equal(1.5, (double)rows[0]["price"]);
+                Assert.Equal("09:05:07", (string)rows[0]["opens"]);
                 Assert.Contains("\"added\": \"2021-03-02T09:05:07Z\"", json);
                 Assert.True((bool)rows[0]["instock"]);
                 Assert.False((bool)rows[2]["instock"]);
                 Assert.Equal(JTokenType.Null, rows[1]["photo"].Type);
+                Assert.Equal(JTokenType.Null, rows[2]["sound"].Type);
                 Assert.Equal("clip.wav", (string)rows[0]["sound"]);
                 Assert.True(File.Exists(Path.Combine(s.App, "media", "clip.wav")));
                 using (Image list = Image.FromFile(Path.Combine(s.App, "images", "list", "apple.png")))
                     Assert.Equal(new Size(50, 50), list.Size);
                 using (Image view = Image.FromFile(Path.Combine(s.App, "images", "view", "apple.png")))
                     Assert.Equal(new Size(100, 75), view.Size);
-                string icon = (string)JArray.Parse(s.Read("data/categories.json"))[0]["icon"];
+                JArray categories = JArray.Parse(s.Read("data/categories.json"));
+                Assert.Equal(JTokenType.Null, categories[1]["icon"].Type);
+                string icon = (string)categories[0]["icon"];
                 Assert.StartsWith("b/", icon);
                 Assert.True(File.Exists(Path.Combine(s.App, "images", "list", icon)));
                 Assert.True(File.Exists(Path.Combine(s.App, "images", "view", icon)));
