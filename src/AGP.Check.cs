@@ -23,7 +23,7 @@ namespace DORLERO
             AGPVars.GenAllFiles = GetVBoolean("GenAll");
 
             string spr = "Preparing for generation";
-            AGPVars.STATUS.ShowStatus2(lhWnd, spr);
+            AGPVars.STATUS.ShowStatus(lhWnd, spr);
             AGPVars.STATUS.DispStatus("Please wait...");
             SetDefaultLogo();
 
@@ -73,7 +73,7 @@ namespace DORLERO
                 AGPVars.p_bKeep = (ichg == 0);
                 if (ichg == 1)
                 {
-                    int irc = AGPVars.STATUS.ShowStatus3("Template changed", "Do you want to keep the existing files in the template folder or overwrite from the zip file?", "Keep,Overwrite");
+                    int irc = AGPVars.STATUS.ShowPrompt("Template changed", "Do you want to keep the existing files in the template folder or overwrite from the zip file?", "Keep,Overwrite");
                     AGPVars.p_bKeep = (irc == 0);
                     AGPVars.p_UserKeep = AGPVars.p_bKeep;
                 }
@@ -496,7 +496,7 @@ namespace DORLERO
                 if (File.Exists(projFile))
                 {
                     string spr = "Backing up project " + common.GetFileName(projFile);
-                    AGPVars.STATUS.ShowStatus2(lhWnd, spr);
+                    AGPVars.STATUS.ShowStatus(lhWnd, spr);
                     AGPVars.STATUS.DispStatus("Please wait...");
 
                     common.ForceFolder(backupFolder);

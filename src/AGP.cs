@@ -228,7 +228,7 @@ namespace DORLERO
             }
 
             if (!mergedOK) {
-                int hResult = AGPVars.STATUS.ShowStatus3("Error in loading extensions", "Extensions " + String.Join(", ", extErrors) +
+                int hResult = AGPVars.STATUS.ShowPrompt("Error in loading extensions", "Extensions " + String.Join(", ", extErrors) +
                                 " are disabled due to error in loading the extensions. Do you want to continue generation?", "Yes,No");
                 if (hResult != 0) {
                     Project.ProjErr = "Error in loading extensions. Generation aborted.";

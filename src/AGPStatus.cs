@@ -96,7 +96,7 @@ namespace DORLERO
             }
         }
 
-        public void ShowStatus2(IntPtr owner, string title)
+        public void ShowStatus(IntPtr owner, string title)
         {
             Text = title;
             cancelled = false;
@@ -142,7 +142,7 @@ namespace DORLERO
 
         #region Prompt
 
-        public int ShowStatus3(string title, string prompt, string buttons)
+        public int ShowPrompt(string title, string prompt, string buttons)
         {
             int result = -1;
             string[] captions = buttons.Split(',');
