@@ -214,7 +214,7 @@ namespace DORLERO
                         string slang = slangs3[i];
                         slang = AGPVars.doublequote(slang, 0);
                         string slid = Project.Language.GetFileId(slang);
-                        sldata += "\"" + AGPVars.JsEncode2(slid) + "\": { \"file\": \"" + AGPVars.JsEncode2(slang.Replace(".xml", ".json")) + "\", \"description\": \"" + AGPVars.JsEncode2(Project.Language.GetFileDesc(slang)) + "\" }";
+                        sldata += "\"" + AGPVars.JsEscape(slid) + "\": { \"file\": \"" + AGPVars.JsEscape(slang.Replace(".xml", ".json")) + "\", \"description\": \"" + AGPVars.JsEscape(Project.Language.GetFileDesc(slang)) + "\" }";
                     }
                 }
                 sldata += " }";

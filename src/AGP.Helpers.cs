@@ -421,9 +421,9 @@ namespace DORLERO
             string dest = OutDSN(GetFolder(ctrl.CtrlOFolderID, ctrl.CtrlOFolder), file, testrun);
             if (UnitSkipped(list, id, file, dest, string.Empty, testrun)) return 0;
             if (testrun || ctrl.CtrlID == "jsdata") return 1; // GenDB writes jsdata
-            objNodeJsScript.Add("generateFile(\"" + AGPVars.JsEncode2(dest) + "\", \"" + AGPVars.JsEncode2(file) + "\", " +
-                UnitID(ctrl) + ", \"" + AGPVars.JsEncode2(ctrl.CtrlID) + "\", \"" +
-                AGPVars.JsEncode2(tblName) + "\", \"" + AGPVars.JsEncode2(fldName) + "\");\r\n");
+            objNodeJsScript.Add("generateFile(\"" + AGPVars.JsEscape(dest) + "\", \"" + AGPVars.JsEscape(file) + "\", " +
+                UnitID(ctrl) + ", \"" + AGPVars.JsEscape(ctrl.CtrlID) + "\", \"" +
+                AGPVars.JsEscape(tblName) + "\", \"" + AGPVars.JsEscape(fldName) + "\");\r\n");
             gen_file_count++;
             UpdateProgress();
             return 1;

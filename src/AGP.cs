@@ -253,7 +253,7 @@ namespace DORLERO
             objNodeJsBatchScript.Add("// Project json\r\n");
             objNodeJsBatchScript.Add("var json = require('./" + Project.ProjVar.ToLowerInvariant() + ".json');\r\n");
             objNodeJsBatchScript.Add("// Set up global objects\r\n");
-            objNodeJsBatchScript.Add("global.InstallPath = \"" + AGPVars.JsEncode2(common.GetInstallPath()) + "\";\r\n");
+            objNodeJsBatchScript.Add("global.InstallPath = \"" + AGPVars.JsEscape(common.GetInstallPath()) + "\";\r\n");
             objNodeJsBatchScript.Add("global.PROJ = json;\r\n");
             objNodeJsBatchScript.Add("global.DB = PROJ.DB;\r\n");
             objNodeJsBatchScript.Add("global.SETTINGS = PROJ.AppSettings;\r\n");
@@ -418,8 +418,8 @@ namespace DORLERO
 
                             objNodeJsBatchScript.Add("var " + sTmpFileNameWe + " = require('./" + sTmpFileName + "');\r\n");
                             objNodeJsBatchScript.Add("// Set up CTRL objects\r\n");
-                            objNodeJsBatchScript.Add("global.CTRL = getCtrlObj(\"" + AGPVars.JsEncode2(control.CtrlID) + "\");\r\n");
-                            objNodeJsBatchScript.Add("console.log(\"Generating " + AGPVars.JsEncode2(sFileName) + "...\");\r\n");
+                            objNodeJsBatchScript.Add("global.CTRL = getCtrlObj(\"" + AGPVars.JsEscape(control.CtrlID) + "\");\r\n");
+                            objNodeJsBatchScript.Add("console.log(\"Generating " + AGPVars.JsEscape(sFileName) + "...\");\r\n");
                             objNodeJsBatchScript.Add("fs.writeFileSync('" + AGPVars.JsEncode(sFilePath) + "', " + sTmpFileNameWe + "());\r\n");
                         }
 
@@ -504,9 +504,9 @@ namespace DORLERO
             objNodeJsScript.Add("// Project json\r\n");
             objNodeJsScript.Add("var json = require('./" + ScriptFileName(string.Empty, "json") + "');\r\n");
             objNodeJsScript.Add("// Set up global objects\r\n");
-            objNodeJsScript.Add("global.InstallPath = \"" + AGPVars.JsEncode2(common.GetInstallPath()) + "\";\r\n");
+            objNodeJsScript.Add("global.InstallPath = \"" + AGPVars.JsEscape(common.GetInstallPath()) + "\";\r\n");
             if (common.UseGitSource()) {
-                objNodeJsScript.Add("global.GitPath = \"" + AGPVars.JsEncode2(common.GetGitPath()) + "\";\r\n");
+                objNodeJsScript.Add("global.GitPath = \"" + AGPVars.JsEscape(common.GetGitPath()) + "\";\r\n");
             }
             objNodeJsScript.Add("global.PROJ = json;\r\n");
             objNodeJsScript.Add("global.DB = PROJ.DB;\r\n");

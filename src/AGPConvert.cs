@@ -265,7 +265,7 @@ namespace DORLERO
                                 if (Tbl.FieldExist(fldName)) fldPath += Tbl.FieldItem(fldName).FldUploadPath;
                             }
                             fldVal = CreateImage(Tbl, fldName, fldAlt, i, Folders, recCnt, bIsBlobField, fldPath);
-                            if (string.IsNullOrEmpty(fldVal)) fldVal = "null"; else fldVal = "\"" + AGPVars.JsEncode2(fldVal) + "\"";
+                            if (string.IsNullOrEmpty(fldVal)) fldVal = "null"; else fldVal = "\"" + AGPVars.JsEscape(fldVal) + "\"";
                             sText = JSONName(fldAlt) + ": " + fldVal;
                         }
                         else
@@ -348,7 +348,7 @@ namespace DORLERO
 
         private string JSONName(string Name)
         {
-            return "\"" + AGPVars.JsEncode2(Name) + "\"";
+            return "\"" + AGPVars.JsEscape(Name) + "\"";
         }
 
         private string JSONValue(object FldVal, int FldDataType, string FldFormat)
@@ -377,7 +377,7 @@ namespace DORLERO
                 // conversion. For example, 2 March 2021 at 9:05:07 becomes "2021-03-02T09:05:07Z".
                 sTypeX = common.ZeroPad(dt.Year, 4) + "-" + common.ZeroPad(dt.Month, 2) + "-" + common.ZeroPad(dt.Day, 2) + "T" +
                         common.ZeroPad(dt.Hour, 2) + ":" + common.ZeroPad(dt.Minute, 2) + ":" + common.ZeroPad(dt.Second, 2) + "Z";
-                return "\"" + AGPVars.JsEncode2(sTypeX) + "\"";
+                return "\"" + AGPVars.JsEscape(sTypeX) + "\"";
             }
             else if (FldDataType == (int)EW_DATATYPE.BOOLEAN)
             {
@@ -396,7 +396,7 @@ namespace DORLERO
             else
             {
                 //append string
-                return "\"" + AGPVars.JsEncode2(Convert.ToString(FldVal)) + "\"";
+                return "\"" + AGPVars.JsEscape(Convert.ToString(FldVal)) + "\"";
             }
         }
 

@@ -58,7 +58,7 @@ namespace DORLERO
         }
 
         // Text inside a double-quoted JS string
-        public static string JsEncode2(string s)
+        public static string JsEscape(string s)
         {
             if (string.IsNullOrEmpty(s)) return string.Empty;
             return s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
@@ -68,14 +68,14 @@ namespace DORLERO
         // break starts with sVar, e.g. "a\n" + ew_IndentWrk + "b".
         public static string ContentString(string s, string sVar)
         {
-            if (string.IsNullOrEmpty(sVar)) return "\"" + JsEncode2(s) + "\"";
+            if (string.IsNullOrEmpty(sVar)) return "\"" + JsEscape(s) + "\"";
             string[] lines = s.Split('\n');
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < lines.Length; i++)
             {
                 string line = (i < lines.Length - 1) ? lines[i] + "\n" : lines[i];
                 if (i > 0 && line.Length > 0) sb.Append(" + " + sVar + " + ");
-                if (i == 0 || line.Length > 0) sb.Append("\"" + JsEncode2(line) + "\"");
+                if (i == 0 || line.Length > 0) sb.Append("\"" + JsEscape(line) + "\"");
             }
             return sb.ToString();
         }
