@@ -41,7 +41,7 @@ namespace DORLERO
             Project.GenCache = new AGPCache(templateName);
 
             // Get template folder or extract template file
-            AGPVars.TemplateFolder = GetTemplateFolder(sTemplateFullPath, "Script", false, true, (AGPVars.p_bKeep) ? false : true , useGitSource);
+            AGPVars.TemplateFolder = GetTemplateFolder(sTemplateFullPath, "Script", false, true, !AGPVars.p_bKeep, useGitSource);
             if (string.IsNullOrEmpty(AGPVars.TemplateFolder)) {
                 Project.ProjErr = "Get template folder failed. " + Project.ProjErr;
                 return string.Empty;
@@ -83,7 +83,7 @@ namespace DORLERO
             }
 
             // control.xml changed?
-            bool control_changed1 = control_changed != 0;
+            bool control_file_changed = control_changed != 0;
 
             if (!Project.LoadControls(AGPVars.TemplateFolder + "\\control.xml", ref Project.Controls, ref Project.ControlFileMetaData, true)) {
                 if (Project.ControlErrorCode == 2)
@@ -116,10 +116,10 @@ namespace DORLERO
             // Cache work happens only when cache keeping is off, the set of enabled extensions
             // changed, or control.xml changed. Otherwise the existing cache is reused as it
             // stands.
-            if (!AGPVars.p_bKeep || clean_cache || control_changed1) {
+            if (!AGPVars.p_bKeep || clean_cache || control_file_changed) {
 
                 // Clear cache
-                if (clean_cache || control_changed1 ||
+                if (clean_cache || control_file_changed ||
                     !AGPVars.p_bKeep && !useGitSource) {
 
                     // Canceled?
@@ -165,11 +165,7 @@ namespace DORLERO
 
                                 if (exists) {
 
-                                    if (useGitSource) {
-                                        WriteCache("extension", sExtName, sExtPath);
-                                    } else {
-                                        WriteCache("extension", sExtName, sExtPath);
-                                    }
+                                    WriteCache("extension", sExtName, sExtPath);
 
                                     WriteExtensionCache(sExtName);
                                 }
@@ -178,7 +174,7 @@ namespace DORLERO
                     }
                 }
 
-                if (control_changed1) {
+                if (control_file_changed) {
                     // Canceled?
                     if (AGPVars.STATUS.StatusIsCancelled())
                         return string.Empty;
@@ -204,7 +200,7 @@ namespace DORLERO
 
             AGPVars.STATUS.SendMessage("Merging extensions...\r\n", false);
 
-            // Load extensiosn
+            // Load extensions
             bool mergedOK = true;
             List<string> extErrors = new List<string>();
             foreach (AGPExtension Extension in Project._Extensions) {
@@ -430,8 +426,7 @@ namespace DORLERO
             }
 
             string appName = Project.ProjVar.ToLowerInvariant() + "bat.js";
-            string batchFile;
-            batchFile = common.ProperFolderName(Project.GenCache.CacheFolder) + appName;
+            string batchFile = common.ProperFolderName(Project.GenCache.CacheFolder) + appName;
             SaveDataToFile(batchFile, string.Join(string.Empty, objNodeJsBatchScript.ToArray()), false);
 
             string jsWorkingDirText = common.GetInstallPath() + "\\node";
@@ -458,8 +453,7 @@ namespace DORLERO
                 AGPVars.STATUS.ExecuteSend(jsCmdPath, jsWorkingPath); // Start project creation
 
                 if (!File.Exists(appConfigXML)) {
-                    String prompt = "Create project '" + Project.ProjVar + "' failed.";
-                    Project.ProjErr = prompt;
+                    Project.ProjErr = "Create project '" + Project.ProjVar + "' failed.";
                     return string.Empty;
                 }
             }
@@ -647,10 +641,10 @@ namespace DORLERO
 
                 if (ret.Contains('.')) {
                     string[] specs = m.Groups[1].Value.Split('.');
-                    string proName = specs[0].Trim().ToUpperInvariant();
+                    string objName = specs[0].Trim().ToUpperInvariant();
                     string propName = specs[1].Trim();
 
-                    if (proName == "PROJ") {
+                    if (objName == "PROJ") {
                         PropertyInfo prop = Project.GetType().GetProperty(propName);
                         if (prop != null)
                             ret = Convert.ToString(prop.GetValue(Project, null));
@@ -776,7 +770,7 @@ namespace DORLERO
             // Create script in the function to handle HTML content
             // Script only parse HTML tags and check for inserting javascript functions etc.
             string sFuncName = "ewOut";
-            string php = string.Empty;
+            string sBlock = string.Empty;
             string sCodeScript = string.Empty;
 
             AGPParser tmpGenParser = new AGPParser();
@@ -796,25 +790,25 @@ namespace DORLERO
                     case AGPParser.AGBlockType.Content:
                         // Ansi string
 
-                        php = tmpGenParser.BlockValue;
+                        sBlock = tmpGenParser.BlockValue;
 
                         // Without multi-line mode, CRLF pairs are removed from content before it
                         // is turned into a string literal.
                         if (!bMultiLine)
-                            php = php.Replace("\r\n", string.Empty);
+                            sBlock = sBlock.Replace("\r\n", string.Empty);
                         string sVar = (bIndent) ? "ew_IndentWrk" : string.Empty;
-                        if (!string.IsNullOrEmpty(php)) {
-                            php = AGPVars.ContentString(php, sVar);
+                        if (!string.IsNullOrEmpty(sBlock)) {
+                            sBlock = AGPVars.ContentString(sBlock, sVar);
                         }
-                        if (!string.IsNullOrEmpty(php)) {
+                        if (!string.IsNullOrEmpty(sBlock)) {
                             if (!string.IsNullOrEmpty(sFunc)) {
-                                sCodeScript = sCodeScript + sFuncName + " += " + php + ";\r\n";
+                                sCodeScript = sCodeScript + sFuncName + " += " + sBlock + ";\r\n";
                             }
                         }
                         break;
                     case AGPParser.AGBlockType.Script:
-                        php = tmpGenParser.BlockValue;
-                        sCodeScript = sCodeScript + php + "\r\n";
+                        sBlock = tmpGenParser.BlockValue;
+                        sCodeScript = sCodeScript + sBlock + "\r\n";
                         break;
                     case AGPParser.AGBlockType.Function:
                         string func = tmpGenParser.BlockName;
