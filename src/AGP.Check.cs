@@ -118,8 +118,6 @@ namespace DORLERO
             }
 
             {
-                var v = new Dictionary<string, string>();
-
                 Project.CheckMasterDetailSequence();
                 ClearGenerateList();
 
@@ -135,16 +133,16 @@ namespace DORLERO
                 }
 
                 AGPVars.STATUS.DispStatus("Loading codebase file...");
-                string s = common.LoadRegDefault("CodeBase");
-                if (File.Exists(s)) Project.CodeBase.Load(s);
+                string scodebase = common.LoadRegDefault("CodeBase");
+                if (File.Exists(scodebase)) Project.CodeBase.Load(scodebase);
 
                 AGPVars.STATUS.DispStatus("Validating language file...");
 
                 Project.Language.ResetFiles();
-                string s2 = (Project.MultiLanguage ? Project.LanguageFiles : Project.DefaultLanguageFile);
-                if (!(string.IsNullOrEmpty(s2)))
+                string slangfiles = (Project.MultiLanguage ? Project.LanguageFiles : Project.DefaultLanguageFile);
+                if (!(string.IsNullOrEmpty(slangfiles)))
                 {
-                    string[] slangs = s2.Split(new char[] { ',' });
+                    string[] slangs = slangfiles.Split(new char[] { ',' });
                     AGPVars.LanguageFolder = common.LoadRegDefault("LanguageFolder");
                     foreach (string item in slangs)
                     {
@@ -172,14 +170,14 @@ namespace DORLERO
                             Project.MultiLanguage = false;
                             Project.ProjErr = string.Empty;
                             Project.DefaultLanguageFile = sld;
-                            // s2 is replaced with the default file, but the loop goes on over the
-                            // original list. In multi-language mode later failures can prompt
-                            // again.
-                            s2 = sld;
+                            // slangfiles is replaced with the default file, but the loop goes on
+                            // over the original list. In multi-language mode later failures can
+                            // prompt again.
+                            slangfiles = sld;
                         }
                     }
                 }
-                if (string.IsNullOrEmpty(s2))
+                if (string.IsNullOrEmpty(slangfiles))
                 {
                     Project.ProjErr = "No language file specified in project. Generation aborted.";
                     AGPVars.STATUS.CloseStatus();
@@ -189,7 +187,7 @@ namespace DORLERO
                 // Builds a comma-separated list of language IDs in the same order as the language
                 // files.
                 string slangids = string.Empty;
-                string[] slangs2 = s2.Split(new char[] { ',' });
+                string[] slangs2 = slangfiles.Split(new char[] { ',' });
                 foreach (string item in slangs2)
                 {
                     if (slangids != string.Empty) slangids += ",";
@@ -224,7 +222,7 @@ namespace DORLERO
 
                 if (Project.DB.DBType == "ACCESS" )
                 {
-                    Project.DB.DBPath = string.IsNullOrEmpty(GetV("ServerDatabaseFolder")?.ToString()) ? string.Empty : GetV("ServerDatabaseFolder")?.ToString();
+                    Project.DB.DBPath = Convert.ToString(GetV("ServerDatabaseFolder"));
                 }
                 SetV("CordovaVersion", GetCordovaVersion());
                 SetV("AndroidBuildToolsPath", ParseBatchParms("{AndroidBuildToolsPath}"));
@@ -249,8 +247,7 @@ namespace DORLERO
                         // generating table.
                         if (!string.IsNullOrEmpty(Project.ProjErr))
                         {
-                            var dr = DialogResult.No;
-                            dr = MessageBox.Show("Validate table '" + tbl.TblName + "' failed. Reason: " + Project.ProjErr + "\r\n\r\nTable is disabled. Do you want to continue?", AGPVars.ProductDispName, MessageBoxButtons.YesNo);
+                            var dr = MessageBox.Show("Validate table '" + tbl.TblName + "' failed. Reason: " + Project.ProjErr + "\r\n\r\nTable is disabled. Do you want to continue?", AGPVars.ProductDispName, MessageBoxButtons.YesNo);
                             if (dr != DialogResult.Yes)
                             {
                                 AGPVars.STATUS.CloseStatus();
@@ -298,8 +295,8 @@ namespace DORLERO
                 {
                     if ((tbl.TblType == "TABLE" || tbl.TblType == "VIEW" || tbl.TblType == "CUSTOMVIEW") && tbl.TblGen)
                     {
-                        string s3 = "jsdata";
-                        if (tbl.ControlList.ItemExist(s3)) tbl.ControlList.Item(s3).ItemRemark = tbl.TblError;
+                        string sctrlid = "jsdata";
+                        if (tbl.ControlList.ItemExist(sctrlid)) tbl.ControlList.Item(sctrlid).ItemRemark = tbl.TblError;
                         if (!string.IsNullOrEmpty(tbl.TblError)) tbl.TblError = string.Empty;
                     }
                 }
@@ -411,21 +408,21 @@ namespace DORLERO
                 // Each match captures the text after the template's relative folder up to a '|' or
                 // a carriage return. That fits the lines that "git diff --stat" prints as "path |
                 // changes" and the one-path-per-line output of "git ls-files -o".
-                MatchCollection mets = Regex.Matches(sGitCache, EscapeRegEx(srelfolder) + "([\\s\\S]*?)[\\||\\r]", RegexOptions.IgnoreCase);
-                foreach (Match m in mets)
+                MatchCollection matches = Regex.Matches(sGitCache, EscapeRegEx(srelfolder) + "([\\s\\S]*?)[\\||\\r]", RegexOptions.IgnoreCase);
+                foreach (Match m in matches)
                 {
                     string srel = m.Groups[1].Value.Trim();
                     srel = srel.Replace("/", "\\");
-                    string s1 = sSourceFolder + srel;
-                    string s2 = sDestFolder + srel;
+                    string ssrcfile = sSourceFolder + srel;
+                    string sdestfile = sDestFolder + srel;
                     // A changed file is deleted from the destination first, so files deleted in
                     // Git also disappear from the template folder. It is recopied only if it still
                     // exists in the source.
-                    if (File.Exists(s2))
+                    if (File.Exists(sdestfile))
                     {
                         try
                         {
-                            File.Delete(s2);
+                            File.Delete(sdestfile);
                         }
                         catch (Exception ex)
                         {
@@ -435,13 +432,13 @@ namespace DORLERO
                             return;
                         }
                     }
-                    if (File.Exists(s1))
+                    if (File.Exists(ssrcfile))
                     {
                         try
                         {
-                            string sdir = common.GetFilePath(s2);
+                            string sdir = common.GetFilePath(sdestfile);
                             if (!Directory.Exists(sdir)) common.ForceFolder(sdir);
-                            File.Copy(s1, s2, true);
+                            File.Copy(ssrcfile, sdestfile, true);
                         }
                         catch (Exception ex)
                         {
@@ -558,10 +555,10 @@ namespace DORLERO
             string[] files = Directory.GetFiles(Folder, "*." + Ext);
             foreach (string file in files)
             {
-                string file1 = common.GetFileName(file);
+                string filename = common.GetFileName(file);
                 // Files are matched by file name only, against the exception list. An empty list
                 // deletes every file with that extension in the folder.
-                if (!ExceptionList.Contains(file1)) File.Delete(file);
+                if (!ExceptionList.Contains(filename)) File.Delete(file);
             }
         }
 
@@ -760,7 +757,7 @@ namespace DORLERO
         {
             // A table that is not generated can still get this unit when its ID appears in the
             // table's comma-separated system units.
-            bool bresv = Tbl.TblGen;
+            bool bgen = Tbl.TblGen;
             if (!string.IsNullOrEmpty(Tbl.TblSysGenUnits))
             {
                 string[] orgUnits = Tbl.TblSysGenUnits.Split(new char[] { ',' });
@@ -768,41 +765,41 @@ namespace DORLERO
                 {
                     if (s == sId)
                     {
-                        bresv = true;
+                        bgen = true;
                         break;
                     }
                 }
             }
 
-            if (bresv)
+            if (bgen)
             {
                 if (sType == "table" && (Tbl.TblType == "TABLE" || Tbl.TblType == "VIEW" || Tbl.TblType == "CUSTOMVIEW" || Tbl.TblType == "LINKTABLE"))
-                    bresv = true;
+                    bgen = true;
                 else if (sId == "jsdata" && (Tbl.TblType == "TABLE" || Tbl.TblType == "VIEW" || Tbl.TblType == "CUSTOMVIEW"))
-                    bresv = Tbl.TblRemoteData == false;
+                    bgen = Tbl.TblRemoteData == false;
                 else if (sType == "report" && Tbl.TblType == "REPORT")
-                    bresv = true;
+                    bgen = true;
                 else
-                    bresv = false;
+                    bgen = false;
             }
 
-            if (bresv)
+            if (bgen)
             {
                 Project.DB.SetTableItem(Tbl.TblName);
-                bresv = CheckCond(sCond, null);
+                bgen = CheckCond(sCond, null);
             }
 
-            return bresv;
+            return bgen;
         }
 
         private int GenDB(AGPDatabase_base DBObj, bool testrun)
         {
             AGPControl ctrl = null;
-            foreach (AGPControl ctrlresv in Project.Controls)
+            foreach (AGPControl control in Project.Controls)
             {
-                if (ctrlresv.CtrlID == "jsdata")
+                if (control.CtrlID == "jsdata")
                 {
-                    ctrl = ctrlresv;
+                    ctrl = control;
                     break;
                 }
 
@@ -830,7 +827,7 @@ namespace DORLERO
                 stdir = GetFolderByID("_files");
                 if (!string.IsNullOrEmpty(stdir))
                 {
-                    string sdir = OutDSN(GetFolderByID("_files"), String.Empty, testrun);
+                    string sdir = OutDSN(stdir, String.Empty, testrun);
                     common.ForceFolder(sdir);
                     skipFolders.Add(sdir);
                 }
