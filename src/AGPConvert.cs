@@ -8,7 +8,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Forms;
 
-#region AGP XmlConvert class
+#region AGP convert class
 namespace DORLERO
 {
     /// <summary>
@@ -33,10 +33,10 @@ namespace DORLERO
                 i++;
                 if (i == 1)
                 {
-                    string k = common.ProperFolderName(f) + "list";
-                    ClearFolder(k);
-                    k = common.ProperFolderName(f) + "view";
-                    ClearFolder(k);
+                    string sFolder = common.ProperFolderName(f) + "list";
+                    ClearFolder(sFolder);
+                    sFolder = common.ProperFolderName(f) + "view";
+                    ClearFolder(sFolder);
                 } else
                 {
                     ClearFolder(f);
@@ -74,7 +74,7 @@ namespace DORLERO
             string sqry = TableSQL(Tbl);
             if (string.IsNullOrEmpty(sqry))
                 return true;
-            bool tempIsEmpty = true;
+            bool isEmpty = true;
             try
             {
                 // ProjErr is reset so that a caller can tell whether this call failed.
@@ -83,7 +83,7 @@ namespace DORLERO
                 ewsqlqry.SQL = sqry;
                 ewsqlqry.Open();
                 ewsqlqry.First();
-                tempIsEmpty = ewsqlqry.Eof;
+                isEmpty = ewsqlqry.Eof;
             }
             catch (Exception ex)
             {
@@ -93,7 +93,7 @@ namespace DORLERO
             {
                 ewsqlqry.Close();
             }
-            return tempIsEmpty;
+            return isEmpty;
         }
 
         /// <summary>
@@ -142,9 +142,9 @@ namespace DORLERO
                 }
                 // The filter is used as raw SQL after quote handling, so it must already be valid
                 // WHERE syntax.
-                string sTbl = AGPVars.doublequote(Tbl.TblFilter, 0);
-                if (!string.IsNullOrEmpty(sTbl))
-                    sSQL += " WHERE " + sTbl;
+                string sFilter = AGPVars.doublequote(Tbl.TblFilter, 0);
+                if (!string.IsNullOrEmpty(sFilter))
+                    sSQL += " WHERE " + sFilter;
                 // The explicit sort fields win. The title field is only a fallback sort.
                 if (!string.IsNullOrEmpty(sql_OrderBy))
                     sSQL += " ORDER BY " + sql_OrderBy;
@@ -201,7 +201,7 @@ namespace DORLERO
             string sErr = string.Empty;
 
             object val;
-            string fldName, fldAlt, fldParm, fldFormat;
+            string fldName, fldParm, fldViewTag, fldFormat;
             int fldDataType;
             bool bIsBlobField, bIsImage;
             string fldVal, fldPath;
@@ -217,8 +217,7 @@ namespace DORLERO
                 string sText = "[";
                 details.Add(sText);
                 // Each object starts with a synthetic "__seq" member: the 1-based row number.
-                string filename = "__seq";
-                string fieldname = filename;
+                string fieldname = "__seq";
 
                 bool bReadEof = true;
                 if (!ewsqlqry.Eof)
@@ -240,19 +239,17 @@ namespace DORLERO
                     for (int i = 0; i <= fldCnt; i++)
                     {
                         fldName = ewsqlqry.GetName(i);
-                        fldAlt = string.Empty;
                         fldParm = string.Empty;
+                        fldViewTag = string.Empty;
                         fldFormat = string.Empty;
                         fldDataType = 0;
-                        // GetFldProp fills its first ref with FldParm and its second with
-                        // FldViewTag. Called this way, fldAlt gets FldParm and fldParm gets
-                        // FldViewTag. fldAlt, not the column name, becomes the JSON key.
-                        GetFldProp(Tbl, i, fldName, ref fldAlt, ref fldParm, ref fldFormat, ref fldDataType);
+                        // fldParm, not the column name, becomes the JSON key.
+                        GetFldProp(Tbl, i, fldName, ref fldParm, ref fldViewTag, ref fldFormat, ref fldDataType);
                         bIsBlobField = (fldDataType == (int)EW_DATATYPE.BLOB);
                         fldVal = string.Empty;
 
                         // Get the image
-                        bIsImage = (bIsBlobField || (fldParm == "IMAGE") || (fldName == Tbl.ThumbnailField) || fldName == Tbl.ThumbnailListField);
+                        bIsImage = (bIsBlobField || (fldViewTag == "IMAGE") || (fldName == Tbl.ThumbnailField) || fldName == Tbl.ThumbnailListField);
                         if (bIsImage)
                         {
                             if (bIsBlobField) fldPath = string.Empty; else
@@ -264,14 +261,14 @@ namespace DORLERO
                                 if (!string.IsNullOrEmpty(fldPath) && !fldPath.EndsWith(";")) fldPath += ";";
                                 if (Tbl.FieldExist(fldName)) fldPath += Tbl.FieldItem(fldName).FldUploadPath;
                             }
-                            fldVal = CreateImage(Tbl, fldName, fldAlt, i, Folders, recCnt, bIsBlobField, fldPath);
+                            fldVal = CreateImage(Tbl, fldName, fldParm, i, Folders, recCnt, bIsBlobField, fldPath);
                             if (string.IsNullOrEmpty(fldVal)) fldVal = "null"; else fldVal = "\"" + AGPVars.JsEscape(fldVal) + "\"";
-                            sText = JSONName(fldAlt) + ": " + fldVal;
+                            sText = JSONName(fldParm) + ": " + fldVal;
                         }
                         else
                         {
                             val = GetFldValue(Tbl, fldName, recCnt, i);
-                            sText = JSONName(fldAlt) + ": " + JSONValue(val, fldDataType, fldFormat);
+                            sText = JSONName(fldParm) + ": " + JSONValue(val, fldDataType, fldFormat);
                         }
 
                         //comma
@@ -353,7 +350,7 @@ namespace DORLERO
 
         private string JSONValue(object FldVal, int FldDataType, string FldFormat)
         {
-            string sTypeX;
+            string sDate;
             if ((FldVal == null) || (FldVal == DBNull.Value) )
             {
                 //append null
@@ -375,9 +372,9 @@ namespace DORLERO
                 DateTime dt = Convert.ToDateTime(FldVal);
                 // Written as yyyy-MM-ddTHH:mm:ssZ from the value's own fields, with no time zone
                 // conversion. For example, 2 March 2021 at 9:05:07 becomes "2021-03-02T09:05:07Z".
-                sTypeX = common.ZeroPad(dt.Year, 4) + "-" + common.ZeroPad(dt.Month, 2) + "-" + common.ZeroPad(dt.Day, 2) + "T" +
+                sDate = common.ZeroPad(dt.Year, 4) + "-" + common.ZeroPad(dt.Month, 2) + "-" + common.ZeroPad(dt.Day, 2) + "T" +
                         common.ZeroPad(dt.Hour, 2) + ":" + common.ZeroPad(dt.Minute, 2) + ":" + common.ZeroPad(dt.Second, 2) + "Z";
-                return "\"" + AGPVars.JsEscape(sTypeX) + "\"";
+                return "\"" + AGPVars.JsEscape(sDate) + "\"";
             }
             else if (FldDataType == (int)EW_DATATYPE.BOOLEAN)
             {
