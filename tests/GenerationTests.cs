@@ -10,7 +10,7 @@ using Xunit;
 
 namespace AGP.Tests
 {
-    // One test a job of the program
+    // Generations of the sample project, each through another path of the program
     public class GenerationTests
     {
         [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace AGP.Tests
 {
-    // The rules, branches and error paths that the jobs rest on
+    // The generator's rules, branches and error paths
     public class RuleTests
     {
         private static void Edit(string file, string from, string to)
